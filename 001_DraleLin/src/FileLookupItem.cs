@@ -1,4 +1,3 @@
-using BrilaVikFenrisBrilaVik.Interfaces;
 using BrilaVikFenrisBrilaVik.Http;
 
 namespace DraleLin

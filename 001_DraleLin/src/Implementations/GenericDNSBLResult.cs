@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using DraleLin.Interfaces;
 
-namespace DraleLin.Implementations.ZeusTracker
+namespace DraleLin.Implementations
 {
     /// <summary>
     /// Generic DNSBL result implementation
     /// </summary>
-    public class ZeusDNSBLResult : IDNSBLResult
+    public class GenericDNSBLResult : IDNSBLResult
     {
         #region Variables
         
@@ -87,9 +87,9 @@ namespace DraleLin.Implementations.ZeusTracker
         #region Constructors
 
         /// <summary>
-        /// Constructor of the ZeusDNSBLResult class
+        /// Constructor of the GenericDNSBLResult class
         /// </summary>
-        public ZeusDNSBLResult(IDNSBL dnsblCheckerUsed, bool isBlackListed, List<DraleLin.Interfaces.KeyValuePair<string, string>> additionalInformation,
+        public GenericDNSBLResult(IDNSBL dnsblCheckerUsed, bool isBlackListed, List<DraleLin.Interfaces.KeyValuePair<string, string>> additionalInformation,
             bool ipLookup, bool domainNameLookup, string lookupValue)
         {
             this.dnsblCheckerUsed = dnsblCheckerUsed;
