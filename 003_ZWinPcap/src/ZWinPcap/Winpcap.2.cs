@@ -218,6 +218,33 @@ namespace ZWinPcap
 		}
 
 		[MethodImpl( MethodImplOptions.Synchronized )]
+		public static void OpenOfflinePacketCapture( OfflinePacketCapture capture )
+		{
+			var errorBuffer = new StringBuilder( WinpcapBase.PcapErrorBufferSize );
+
+			capture.Handle = WinpcapBase.OpenOffline( capture.FileName, errorBuffer );
+
+			if( capture.Handle == IntPtr.Zero )
+			{
+				throw new WinpcapException( "Error opening capture file: " + errorBuffer.ToString() );
+			}
+//END IF
+		}
+
+		[MethodImpl( MethodImplOptions.Synchronized )]
+		public static void CloseOfflinePacketCapture( OfflinePacketCapture capture )
+		{
+			if( ! capture.Open )
+			{
+				return;
+			}
+//END IF
+
+			WinpcapBase.Close( capture.Handle );
+			capture.Handle = IntPtr.Zero;
+		}
+
+		[MethodImpl( MethodImplOptions.Synchronized )]
 		public static PcapPacket GetNextPacket( NetworkDevice device )
 		{
 			return GetNextPacket( device, false );
@@ -254,9 +281,9 @@ namespace ZWinPcap
 			IntPtr dataPtr = IntPtr.Zero;
 			int result = WinpcapBase.NextEx( handle, ref headerPtr, ref dataPtr );
 
-			// NextEx returning 0 means the read timeout ran out with no packet, and null is
-			// returned instead of throwing.
-			if( result == 0 )
+			// NextEx returning 0 means the read timeout ran out with no packet, and -2 means the
+			// end of a capture file; either way null is returned instead of throwing.
+			if( result == 0 || result == -2 )
 			{
 				//No packet is available
 				return null;
