@@ -70,13 +70,13 @@ pcap_t *pcap_open_live(const char *device, int snaplen, int promisc, int to_ms, 
 
 void pcap_close(pcap_t *p)
 {
-    void (*close)(pcap_t *) = real("pcap_close");
+    void (*close_real)(pcap_t *) = real("pcap_close");
     struct live **l = find_live(p), *found = *l;
     if (found) {
         *l = found->next;
         free(found);
     }
-    close(p);
+    close_real(p);
 }
 
 int pcap_next_ex(pcap_t *p, struct pcap_pkthdr **header, const u_char **data)
