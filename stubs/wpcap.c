@@ -1,8 +1,8 @@
 /* Stand-in for WinPcap's wpcap.dll: hands each call on to Debian's libpcap (linked below).
  * Only where WinPcap's form differs from libpcap's on 64-bit Linux does it give WinPcap's form:
  * the packet header (32-bit seconds and microseconds), a heap copy of the version text, a
- * device's IP addresses listed before its link-layer ones, and a live read that returns when its
- * timeout runs out with no packet (libpcap's buffered capture can wait for ever). */
+ * device's IP addresses only (WinPcap lists no link-layer ones), and a live read that returns when
+ * its timeout runs out with no packet (libpcap's buffered capture can wait for ever). */
 #include <dlfcn.h>
 #include <poll.h>
 #include <stdio.h>
@@ -124,21 +124,21 @@ int pcap_findalldevs(pcap_if_t **devs, char *errbuf)
     int (*find)(pcap_if_t **, char *) = real("pcap_findalldevs");
     int result = find(devs, errbuf);
     for (pcap_if_t *d = result == 0 ? *devs : NULL; d; d = d->next) {
-        /* Stable split of the address list: IPv4 and IPv6 first, the rest after. */
-        pcap_addr_t *ip = NULL, **ip_tail = &ip, *other = NULL, **other_tail = &other;
-        for (pcap_addr_t *a = d->addresses; a; a = a->next) {
+        /* Keep the IPv4 and IPv6 addresses in their order; free the rest (libpcap mallocs each). */
+        pcap_addr_t **tail = &d->addresses, *a;
+        while ((a = *tail)) {
             int family = a->addr ? a->addr->sa_family : AF_UNSPEC;
             if (family == AF_INET || family == AF_INET6) {
-                *ip_tail = a;
-                ip_tail = &a->next;
-            } else {
-                *other_tail = a;
-                other_tail = &a->next;
+                tail = &a->next;
+                continue;
             }
+            *tail = a->next;
+            free(a->addr);
+            free(a->netmask);
+            free(a->broadaddr);
+            free(a->dstaddr);
+            free(a);
         }
-        *other_tail = NULL;
-        *ip_tail = other;
-        d->addresses = ip;
     }
     return result;
 }
