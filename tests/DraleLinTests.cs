@@ -121,28 +121,27 @@ namespace Tests
         }
 
         [Fact]
-        public void AFailedDownloadThrowsAndLeavesLookupsUnlisted()
+        public void AFailedDownloadThrowsAndTheNextLookupTriesAgain()
         {
+            var spyEye = new SpyEyeDNSBL();
             lists.Mirror.Remove(TrackerLists.SpyEyeIps);
             try
             {
-                var spyEye = new SpyEyeDNSBL();
                 Assert.IsType<WebException>(Record.Exception(() => spyEye.UpdateList()));
-                Assert.True(spyEye.CheckName("spyeye.example").IsBlackListed);
-                Assert.False(spyEye.CheckIpAddress("10.0.0.2").IsBlackListed);
+                Assert.IsType<WebException>(Record.Exception(() => spyEye.CheckName("spyeye.example")));
             }
             finally
             {
                 lists.Mirror.Serve(TrackerLists.SpyEyeIps, "10.0.0.2\n");
             }
+            Assert.True(spyEye.CheckIpAddress("10.0.0.2").IsBlackListed);
 
             Environment.SetEnvironmentVariable("MIRROR_URL", "http://127.0.0.1:1");
             try
             {
                 var zeus = new ZeusDNSBL();
                 Assert.IsType<WebException>(Record.Exception(() => zeus.UpdateList()));
-                Assert.False(zeus.CheckName("zeus.example").IsBlackListed);
-                Assert.False(zeus.CheckIpAddress("10.0.0.1").IsBlackListed);
+                Assert.IsType<WebException>(Record.Exception(() => zeus.CheckIpAddress("10.0.0.1")));
             }
             finally
             {
@@ -153,12 +152,20 @@ namespace Tests
         [Fact]
         public void AutoUpdateRefreshesOnItsIntervalUntilStopped()
         {
+            var palevo = new PalevoDNSBL { AutoUpdate = true };
+            Assert.True(palevo.CheckName("palevo.example").IsBlackListed);
+            palevo.Stop();
+
             var zeus = new ZeusDNSBL();
             zeus.UpdateList();
             zeus.UpdateInterval = 100;
             zeus.AutoUpdate = true;
             try
             {
+                // Refreshes that fail keep the lists they had, and later refreshes still run.
+                lists.Mirror.Remove(TrackerLists.ZeusDomains);
+                Thread.Sleep(500);
+                Assert.True(zeus.CheckName("zeus.example").IsBlackListed);
                 lists.Mirror.Serve(TrackerLists.ZeusDomains, "zeus.example\nlater.example\n");
                 Assert.True(SpinWait.SpinUntil(() => zeus.CheckName("later.example").IsBlackListed, TimeSpan.FromSeconds(10)));
 

@@ -24,8 +24,8 @@ namespace DraleLin
         public event EventHandler<DNSBLInitCompletedEventArgs> InitCompleted;
 
         /// <summary>
-        /// Filled on the loader thread by Init. Lookups made before InitCompleted can see an empty
-        /// or partly filled list.
+        /// Replaced on the loader thread by Init once every processor is created. Lookups made
+        /// before that see an empty list.
         /// </summary>
         private List<IDNSBL> lookupProcessors = new List<IDNSBL>();
 
@@ -207,6 +207,7 @@ namespace DraleLin
         /// </summary>
         public void SynchronizeLists()
         {
+            bool completed = true;
             for (int i = 0; i < lookupProcessors.Count; ++i)
             {
                 try
@@ -214,14 +215,16 @@ namespace DraleLin
                     lookupProcessors[i].UpdateList();
                 }
                 catch (Exception)
-                { }                
+                {
+                    completed = false;
+                }
             }
 
             // The handler runs on whatever thread called this, which is the loader thread during
             // Init.
             if(SyncCompleted != null)
             {
-                SyncCompleted(this, new DNSBLSyncCompletedEventArgs(true));
+                SyncCompleted(this, new DNSBLSyncCompletedEventArgs(completed));
             }
         }
         #endregion Public interface
@@ -243,9 +246,12 @@ namespace DraleLin
         private void ThreadedLoader()
         {
             //Load the zeustracker dvf list
-            lookupProcessors.Add(new ZeusDNSBL());
-            lookupProcessors.Add(new DraleLin.Implementations.SpyEyeTracker.SpyEyeDNSBL());
-            lookupProcessors.Add(new DraleLin.Implementations.PalevoTracker.PalevoDNSBL());
+            List<IDNSBL> processors = new List<IDNSBL>();
+            processors.Add(new ZeusDNSBL());
+            processors.Add(new DraleLin.Implementations.SpyEyeTracker.SpyEyeDNSBL());
+            processors.Add(new DraleLin.Implementations.PalevoTracker.PalevoDNSBL());
+            // Lookups on other threads see the old list or the filled one, never one being filled.
+            lookupProcessors = processors;
 
             // Syncing before setting isInitialized means IsInitialized only turns true once every
             // processor has attempted a download.

@@ -16,8 +16,8 @@ namespace DraleLin.Implementations.PalevoTracker
         #region Variables
 
         /// <summary>
-        /// Keys and values are the same list line. Lookups compare whole strings exactly and are
-        /// case-sensitive, so "Example.com" will not match "example.com".
+        /// Keys and values are the same list line. Lookups compare whole strings exactly, domain
+        /// names ignoring letter case, so "Example.com" matches "example.com".
         /// </summary>
         private Dictionary<string, string> domainLookupList;
         private Dictionary<string, string> ipLookupList;
@@ -117,10 +117,7 @@ namespace DraleLin.Implementations.PalevoTracker
         /// <param name="autoUpdate">True to specify we should autoupdate</param>
         public PalevoDNSBL(bool autoUpdate)
         {
-            // This starts the one-shot refresh timer whatever the argument is. The first download
-            // happens only after one interval.
-            keepRunning = true;
-            StartTimer();
+            AutoUpdate = autoUpdate;
         }
 
         /// <summary>
@@ -130,11 +127,10 @@ namespace DraleLin.Implementations.PalevoTracker
         /// <param name="updateInterval">The update interval in milliseconds, defaults to 15 minutes</param>
         public PalevoDNSBL(bool autoUpdate, double updateInterval)
         {
-            keepRunning = true;
             // The interval must be greater than zero and no larger than Int32.MaxValue, or
             // System.Timers.Timer throws when StartTimer assigns it.
             this.updateInterval = updateInterval;
-            StartTimer();            
+            AutoUpdate = autoUpdate;
         }
         #endregion Constructors
 
@@ -170,7 +166,7 @@ namespace DraleLin.Implementations.PalevoTracker
             {
                 if (domainLookupList == null || ipLookupList == null)
                 {
-                    UpdateList();
+                    UpdateLists();
                 }
 
                 GenericDNSBLResult result = null;
@@ -211,7 +207,7 @@ namespace DraleLin.Implementations.PalevoTracker
             {
                 if (domainLookupList == null || ipLookupList == null)
                 {
-                    UpdateList();
+                    UpdateLists();
                 }
 
                 GenericDNSBLResult result = null;
@@ -359,15 +355,15 @@ namespace DraleLin.Implementations.PalevoTracker
 
         #region Private helper methods
         /// <summary>
-        /// Both dictionaries are replaced before downloading. If the domain download throws, both
-        /// lists end up empty; if the IP download throws, only the domain list is filled.
+        /// Both lists are filled into new dictionaries, which replace the old ones only once both
+        /// downloads succeeded; a failed download throws and leaves the old lists in place.
         /// </summary>
         private void UpdateLists()
         {
             lock (syncLock)
             {
-                domainLookupList = new Dictionary<string, string>();
-                ipLookupList = new Dictionary<string, string>();
+                Dictionary<string, string> domainList = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> ipList = new Dictionary<string, string>();
 
                 HttpManager manager = new HttpManager();
 
@@ -388,9 +384,9 @@ namespace DraleLin.Implementations.PalevoTracker
                             {
                                 // Duplicate lines are stored once, because Add would throw on a
                                 // repeated key.
-                                if (!domainLookupList.ContainsKey(items[i]))
+                                if (!domainList.ContainsKey(items[i]))
                                 {
-                                    domainLookupList.Add(items[i], items[i]);
+                                    domainList.Add(items[i], items[i]);
                                 }
                             }
                         }
@@ -413,9 +409,9 @@ namespace DraleLin.Implementations.PalevoTracker
                         {
                             if (items[i].IndexOf("#") == -1)
                             {
-                                if (!ipLookupList.ContainsKey(items[i]))
+                                if (!ipList.ContainsKey(items[i]))
                                 {
-                                    ipLookupList.Add(items[i], items[i]);
+                                    ipList.Add(items[i], items[i]);
                                 }
                             }
                         }
@@ -425,6 +421,9 @@ namespace DraleLin.Implementations.PalevoTracker
                 {
                     throw ex;
                 }
+
+                domainLookupList = domainList;
+                ipLookupList = ipList;
             }
         }
 
@@ -445,12 +444,19 @@ namespace DraleLin.Implementations.PalevoTracker
         {
             if (keepRunning)
             {
-                // If this throws, StartTimer is never reached and automatic refreshing ends.
-                UpdateLists();
-                // Detaching the handler lets the finished timer stop referencing this instance
-                // before it is replaced.
-                updateTimer.Elapsed -= updateTimer_Elapsed;
-                StartTimer();
+                try
+                {
+                    // A refresh that throws keeps the old lists; the finally block still schedules
+                    // the next one.
+                    UpdateLists();
+                }
+                finally
+                {
+                    // Detaching the handler lets the finished timer stop referencing this instance
+                    // before it is replaced.
+                    updateTimer.Elapsed -= updateTimer_Elapsed;
+                    StartTimer();
+                }
             }
         }
         #endregion Event Handlers

@@ -93,8 +93,7 @@ namespace DraleLin.Implementations.ZeusTracker
         /// <param name="autoUpdate">True to specify we should autoupdate</param>
         public ZeusDNSBL(bool autoUpdate)
         {
-            keepRunning = true;
-            StartTimer();
+            AutoUpdate = autoUpdate;
         }
 
         /// <summary>
@@ -104,9 +103,8 @@ namespace DraleLin.Implementations.ZeusTracker
         /// <param name="updateInterval">The update interval in milliseconds, defaults to 15 minutes</param>
         public ZeusDNSBL(bool autoUpdate, double updateInterval)
         {
-            keepRunning = true;
             this.updateInterval = updateInterval;
-            StartTimer();            
+            AutoUpdate = autoUpdate;
         }
         #endregion Constructors
 
@@ -142,7 +140,7 @@ namespace DraleLin.Implementations.ZeusTracker
             {
                 if (domainLookupList == null || ipLookupList == null)
                 {
-                    UpdateList();
+                    UpdateLists();
                 }
 
                 GenericDNSBLResult result = null;
@@ -180,7 +178,7 @@ namespace DraleLin.Implementations.ZeusTracker
             {
                 if (domainLookupList == null || ipLookupList == null)
                 {
-                    UpdateList();
+                    UpdateLists();
                 }
 
                 GenericDNSBLResult result = null;
@@ -329,8 +327,8 @@ namespace DraleLin.Implementations.ZeusTracker
         {
             lock (syncLock)
             {
-                domainLookupList = new Dictionary<string, string>();
-                ipLookupList = new Dictionary<string, string>();
+                Dictionary<string, string> domainList = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, string> ipList = new Dictionary<string, string>();
 
                 HttpManager manager = new HttpManager();
 
@@ -345,9 +343,9 @@ namespace DraleLin.Implementations.ZeusTracker
                         {
                             if (items[i].IndexOf("#") == -1)
                             {
-                                if (!domainLookupList.ContainsKey(items[i]))
+                                if (!domainList.ContainsKey(items[i]))
                                 {
-                                    domainLookupList.Add(items[i], items[i]);
+                                    domainList.Add(items[i], items[i]);
                                 }
                             }
                         }
@@ -368,9 +366,9 @@ namespace DraleLin.Implementations.ZeusTracker
                         {
                             if (items[i].IndexOf("#") == -1)
                             {
-                                if (!ipLookupList.ContainsKey(items[i]))
+                                if (!ipList.ContainsKey(items[i]))
                                 {
-                                    ipLookupList.Add(items[i], items[i]);
+                                    ipList.Add(items[i], items[i]);
                                 }
                             }
                         }
@@ -380,6 +378,9 @@ namespace DraleLin.Implementations.ZeusTracker
                 {
                     throw ex;
                 }
+
+                domainLookupList = domainList;
+                ipLookupList = ipList;
             }
         }
 
@@ -398,9 +399,17 @@ namespace DraleLin.Implementations.ZeusTracker
         {
             if (keepRunning)
             {
-                UpdateLists();
-                updateTimer.Elapsed -= updateTimer_Elapsed;
-                StartTimer();
+                try
+                {
+                    // A refresh that throws keeps the old lists; the finally block still schedules
+                    // the next one.
+                    UpdateLists();
+                }
+                finally
+                {
+                    updateTimer.Elapsed -= updateTimer_Elapsed;
+                    StartTimer();
+                }
             }
         }
         #endregion Event Handlers
