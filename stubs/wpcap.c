@@ -1,14 +1,13 @@
 /* Stand-in for WinPcap's wpcap.dll: hands each call on to Debian's libpcap (linked below).
  * Only where WinPcap's form differs from libpcap's on 64-bit Linux does it give WinPcap's form:
- * the packet header (32-bit seconds and microseconds), a heap copy of the version text, a
- * device's IP addresses only (WinPcap lists no link-layer ones), and a live read that returns when
- * its timeout runs out with no packet (libpcap's buffered capture can wait for ever). */
+ * the packet header (32-bit seconds and microseconds), a device's IP addresses only (WinPcap
+ * lists no link-layer ones), and a live read that returns when its timeout runs out with no packet
+ * (libpcap's buffered capture can wait for ever). */
 #include <dlfcn.h>
 #include <poll.h>
 #include <stdio.h>
 #include <stdint.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/socket.h>
 #include <pcap/pcap.h>
 
@@ -111,12 +110,6 @@ void pcap_dump(u_char *user, const struct pcap_pkthdr *header, const u_char *dat
     h.caplen = win->caplen;
     h.len = win->len;
     dump(user, &h, data);
-}
-
-const char *pcap_lib_version(void)
-{
-    const char *(*version)(void) = real("pcap_lib_version");
-    return strdup(version());
 }
 
 int pcap_findalldevs(pcap_if_t **devs, char *errbuf)

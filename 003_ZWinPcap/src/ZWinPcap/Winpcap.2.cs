@@ -397,8 +397,8 @@ namespace ZWinPcap
 				}
 				catch{}
 
-				// The program buffer is freed on every path before an exception is thrown, so a
-				// failed compile or set leaks nothing.
+				// The program buffer is freed on every path before an exception is thrown, and the
+				// compiled instructions once a compile has succeeded, so nothing leaks.
 				Marshal.FreeHGlobal( intPtr );
 				throw new WinpcapException( "Unable to compile the specified capture filter: " + error );
 			}
@@ -413,11 +413,13 @@ namespace ZWinPcap
 				}
 				catch{}
 
+				WinpcapBase.FreeCode( intPtr );
 				Marshal.FreeHGlobal( intPtr );
 				throw new WinpcapException( "Unable to set the specified capture filter: " + error );
 			}
 //END IF
 
+			WinpcapBase.FreeCode( intPtr );
 			Marshal.FreeHGlobal( intPtr );
 		}
 
@@ -464,30 +466,31 @@ namespace ZWinPcap
 				if( addresses.Address != IntPtr.Zero )
 				{
 					var info = GenericMarshal.PtrToStructure< SocketAddress >( addresses.Address );
-					// The sockaddr data bytes are turned into an int and then byte-swapped with
-					// HostToNetworkOrder, matching the Flip-based layout used by GetNetInfo.
-					address = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 0 ) );
+					// The address, data bytes 2 to 5 after the port, is turned into an int and then
+					// byte-swapped with HostToNetworkOrder, matching the Flip-based layout used by
+					// GetNetInfo.
+					address = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 2 ) );
 				}
 //END IF
 
 				if( addresses.Netmask != IntPtr.Zero )
 				{
 					var info = GenericMarshal.PtrToStructure< SocketAddress >( addresses.Netmask );
-					netmask = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 0 ) );
+					netmask = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 2 ) );
 				}
 //END IF
 
 				if( addresses.BroadcastAddress != IntPtr.Zero )
 				{
 					var info = GenericMarshal.PtrToStructure< SocketAddress >( addresses.BroadcastAddress );
-					broadcastAddress = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 0 ) );
+					broadcastAddress = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 2 ) );
 				}
 //END IF
 
 				if( addresses.DestinationAddress != IntPtr.Zero )
 				{
 					var info = GenericMarshal.PtrToStructure< SocketAddress >( addresses.DestinationAddress );
-					destinationAddress = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 0 ) );
+					destinationAddress = IPAddress.HostToNetworkOrder( BitConverter.ToInt32( info.Data, 2 ) );
 				}
 //END IF
 			}

@@ -58,9 +58,9 @@ namespace ZWinPcap
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         internal struct SocketAddress
         {
-            public int AddressFamily;
+            public short AddressFamily;
             /// <summary>
-            /// Marshalled inline as exactly 14 bytes, which keeps the struct size constant.
+            /// Marshalled inline as exactly 14 bytes, so the struct has sockaddr's 16 bytes.
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
             public byte[] Data;
@@ -135,22 +135,22 @@ namespace ZWinPcap
 
         #region Externs
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_open_live", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_open_live", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapOpenLive(string device, int snaplen, short promisc, short to_ms, StringBuilder ebuf);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_open_offline", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_open_offline", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapOpenOffline(string fname, StringBuilder errbuf);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_open", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_open", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapDumpOpen(IntPtr p, string fname);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_fopen", CharSet = CharSet.Ansi)]
-        private static extern IntPtr PcapDumpFOpen(IntPtr fp);
+        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_fopen", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr PcapDumpFOpen(IntPtr p, IntPtr fp);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_findalldevs", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_findalldevs", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapFindAllDevs(ref IntPtr alldevsp, StringBuilder errbuf);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_freealldevs", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_freealldevs", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern void PcapFreeAllDevs(IntPtr alldevsp);
 
         /// <summary>
@@ -158,17 +158,17 @@ namespace ZWinPcap
         /// capture file. The header and data pointers refer to library buffers that stay valid only
         /// until the next call.
         /// </summary>
-        [DllImport("wpcap.dll", EntryPoint = "pcap_next_ex", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_next_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapNextEx(IntPtr p, ref IntPtr pkt_header, ref IntPtr pkt_data);
 
         /// <summary>
         /// Public and called directly, so a missing DLL raises DllNotFoundException rather than
         /// WinpcapNotFoundException.
         /// </summary>
-        [DllImport("wpcap.dll", EntryPoint = "pcap_sendpacket", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_sendpacket", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         public static extern int PcapSendPacket(IntPtr p, byte[] buf, int size);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_dump", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_dump", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern void PcapDump(IntPtr user, IntPtr pcap_pkthdr, IntPtr sp);
 
         /// <summary>
@@ -176,59 +176,65 @@ namespace ZWinPcap
         /// GenericMarshal.AllocHGlobal&lt;BpfProgram&gt;(). It returns -1 on failure, and the text
         /// is available through pcap_geterr.
         /// </summary>
-        [DllImport("wpcap.dll", EntryPoint = "pcap_compile", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_compile", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapCompile(IntPtr p, IntPtr fp, string str, int optimize, uint netmask);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_setfilter", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_setfilter", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapSetFilter(IntPtr p, IntPtr fp);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_datalink", CharSet = CharSet.Ansi)]
+        /// <summary>
+        /// Frees the instructions that pcap_compile allocated; the BpfProgram memory itself stays.
+        /// </summary>
+        [DllImport("wpcap.dll", EntryPoint = "pcap_freecode", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        private static extern void PcapFreeCode(IntPtr fp);
+
+        [DllImport("wpcap.dll", EntryPoint = "pcap_datalink", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapDataLink(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_file", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_file", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapFile(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_geterr", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_geterr", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapGetErr(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_lib_version", CharSet = CharSet.Ansi)]
-        private static extern string PcapLibVersion();
+        [DllImport("wpcap.dll", EntryPoint = "pcap_lib_version", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr PcapLibVersion();
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_close", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_close", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern void PcapClose(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_file", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_file", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapDumpFile(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_flush", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_flush", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapDumpFlush(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_close", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_dump_close", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern void PcapDumpClose(IntPtr p);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_setmode", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_setmode", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapSetMode(IntPtr p, int mode);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_alloc", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_alloc", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapSendQueueAlloc(int memsize);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_destroy", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_destroy", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern void PcapSendQueueDestroy(IntPtr queue);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_queue", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_queue", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapSendQueueQueue(IntPtr queue, IntPtr pkt_header, IntPtr pkt_data);
 
         /// <summary>
         /// A nonzero sync sends packets spaced by their timestamps. The return value is the number
         /// of bytes sent.
         /// </summary>
-        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_transmit", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_sendqueue_transmit", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapSendQueueTransmit(IntPtr p, IntPtr queue, int sync);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_findalldevs_ex", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_findalldevs_ex", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern int PcapFindAllDevsEx(string source, IntPtr auth, ref IntPtr alldevs, StringBuilder errbuf);
 
-        [DllImport("wpcap.dll", EntryPoint = "pcap_open", CharSet = CharSet.Ansi)]
+        [DllImport("wpcap.dll", EntryPoint = "pcap_open", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr PcapOpen(string source, int snaplen, short flags, short read_timeout, IntPtr auth, StringBuilder errbuf);
 
         #endregion
@@ -242,7 +248,8 @@ namespace ZWinPcap
         {
             try
             {
-                return PcapLibVersion();
+                // The text is the library's own static string, so it is copied and never freed.
+                return Marshal.PtrToStringAnsi(PcapLibVersion());
             }
             catch (DllNotFoundException ex)
             {
@@ -389,11 +396,11 @@ namespace ZWinPcap
             }
         }
 
-        protected static IntPtr DumpFOpen(IntPtr fp)
+        protected static IntPtr DumpFOpen(IntPtr p, IntPtr fp)
         {
             try
             {
-                return PcapDumpFOpen(fp);
+                return PcapDumpFOpen(p, fp);
             }
             catch (DllNotFoundException ex)
             {
@@ -457,6 +464,18 @@ namespace ZWinPcap
             try
             {
                 return PcapSetFilter(p, fp);
+            }
+            catch (DllNotFoundException ex)
+            {
+                throw new WinpcapNotFoundException("WinPcap not properly installed.", ex);
+            }
+        }
+
+        protected static void FreeCode(IntPtr fp)
+        {
+            try
+            {
+                PcapFreeCode(fp);
             }
             catch (DllNotFoundException ex)
             {
