@@ -55,6 +55,35 @@ namespace Tests
         }
 
         [Fact]
+        public void TheFormClosedWhileTheInstallerRunsStillEndsTheProcess()
+        {
+            // The installer closes the form as a window manager does on Alt+F4, then ends.
+            const string closeForm = """
+                from Xlib import display, X
+                from Xlib.protocol import event
+                d = display.Display()
+                def find(w):
+                    if w.get_wm_name() == 'Prerequisite check':
+                        return w
+                    for c in w.query_tree().children:
+                        found = find(c)
+                        if found:
+                            return found
+                w = find(d.screen().root)
+                close = [d.intern_atom('WM_DELETE_WINDOW'), X.CurrentTime, 0, 0, 0]
+                w.send_event(event.ClientMessage(window=w, client_type=d.intern_atom('WM_PROTOCOLS'), data=(32, close)))
+                d.flush()
+                """;
+            using (var mirror = new Mirror())
+            {
+                string marker = Path.Combine(mirror.Folder, "installer-ran");
+                mirror.Serve(Installer, "/usr/bin/python3 - <<'EOF' && echo ran > \"$MARKER\"\n" + closeForm + "\nEOF\n");
+                Assert.Equal(1, Run(false, mirror.Url, marker));
+                Assert.Equal("ran\n", File.ReadAllText(marker));
+            }
+        }
+
+        [Fact]
         public void WinPcapAbsentWithNothingServedRunsNothingAndExitsOne()
         {
             using (var mirror = new Mirror())

@@ -52,6 +52,9 @@ namespace ZPreRequisiteChecker
                 AppendTextCallBack(@"WinPcap is not installed on your machine");
                 installed = false;
             }
+            // The window handle is created here, on the UI thread, so that the checker thread's
+            // updates are marshalled through Invoke from the start.
+            CreateHandle();
             // A background thread does not keep the process alive once the message loop has ended.
             checkerThread = new Thread(this.Run);
             checkerThread.IsBackground = true;
@@ -63,8 +66,8 @@ namespace ZPreRequisiteChecker
         }
         void Run()
         {
-            // Waits 5 × 20 ms = 100 ms before the first UI update from this thread, since those
-            // updates go through Invoke, which needs the form's window handle.
+            // Waits 5 × 20 ms = 100 ms before the first UI update from this thread. Those updates
+            // go through Invoke, which needs the window handle that the constructor created.
             for (int i = 0; i < 5; i++)
             {
                 Thread.Sleep(20);
@@ -95,14 +98,18 @@ namespace ZPreRequisiteChecker
                 UpdateProgressBarCallBack(1, 0, 1);
                 // Keeps the final message visible for two seconds before Done is raised.
                 Thread.Sleep(2000);
-                // Done is raised on this worker thread with a null sender and null args, so its
-                // handlers must not touch controls directly.
-                if (Done != null)
-                    Done.Invoke(null, null);
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+            }
+            finally
+            {
+                // Done is raised on this worker thread with a null sender and null args, so its
+                // handlers must not touch controls directly. It is raised after a failure too (the
+                // form closed early, say), since the program waits for it to end.
+                if (Done != null)
+                    Done.Invoke(null, null);
             }
 
         }
