@@ -9,13 +9,13 @@ namespace ZWinPcap {
         /// Zero means no capture handle is held. This class only records the value and never opens
         /// or closes a handle.
         /// </summary>
-        private nint handle;
+        private System.IntPtr handle;
 
 		/// <summary>
 		/// Gets or sets the handle.
 		/// </summary>
 		/// <value>The handle.</value>
-        public nint Handle {
+        public System.IntPtr Handle {
             get {
                 return handle;
             }
@@ -55,7 +55,7 @@ namespace ZWinPcap {
 		/// </summary>
 		/// <param name="info">The info.</param>
 		/// <param name="handle">The handle.</param>
-        public NetworkDevice(NetworkDeviceInformation info, nint handle) {
+        public NetworkDevice(NetworkDeviceInformation info, System.IntPtr handle) {
             this.info = info;
             this.handle = handle;
         }

@@ -341,7 +341,7 @@ namespace ZWinPcap
 			{
 				// On failure the error text comes from the device handle, not from the file.
 				string error = Marshal.PtrToStringAnsi( WinpcapBase.GetErr( device.Handle ) );
-				throw new WinpcapException( "Error opening capture file: " + error.ToString() );
+				throw new WinpcapException( "Error opening capture file: " + error );
 			}
 //END IF
 		}
@@ -384,43 +384,41 @@ namespace ZWinPcap
 		public static void SetCaptureFilter( string filter, NetworkDevice device )
 		{
 			string error = null;
-			var intPtr = GenericMarshal.AllocHGlobal< BpfProgram >();
+			var bpfProgram = GenericMarshal.AllocHGlobal< BpfProgram >();
 
 			// The 1 asks the compiler to optimize the filter; the device netmask is passed for
 			// filters that depend on the netmask.
-			if( WinpcapBase.Compile( device.Handle, intPtr, filter, 1, (uint) device.Info.Netmask ) < 0 )
+			if( WinpcapBase.Compile( device.Handle, bpfProgram, filter, 1, (uint) device.Info.Netmask ) < 0 )
 			{
 				try
 				{
-					var ptr = WinpcapBase.GetErr( device.Handle );
-					error = Marshal.PtrToStringAnsi( ptr );
+					error = Marshal.PtrToStringAnsi( WinpcapBase.GetErr( device.Handle ) );
 				}
 				catch{}
 
 				// The program buffer is freed on every path before an exception is thrown, and the
 				// compiled instructions once a compile has succeeded, so nothing leaks.
-				Marshal.FreeHGlobal( intPtr );
+				Marshal.FreeHGlobal( bpfProgram );
 				throw new WinpcapException( "Unable to compile the specified capture filter: " + error );
 			}
 //END IF
 
-			if( WinpcapBase.SetFilter( device.Handle, intPtr ) < 0 )
+			if( WinpcapBase.SetFilter( device.Handle, bpfProgram ) < 0 )
 			{
 				try
 				{
-					var ptr = WinpcapBase.GetErr( device.Handle );
-					error = Marshal.PtrToStringAnsi( ptr );
+					error = Marshal.PtrToStringAnsi( WinpcapBase.GetErr( device.Handle ) );
 				}
 				catch{}
 
-				WinpcapBase.FreeCode( intPtr );
-				Marshal.FreeHGlobal( intPtr );
+				WinpcapBase.FreeCode( bpfProgram );
+				Marshal.FreeHGlobal( bpfProgram );
 				throw new WinpcapException( "Unable to set the specified capture filter: " + error );
 			}
 //END IF
 
-			WinpcapBase.FreeCode( intPtr );
-			Marshal.FreeHGlobal( intPtr );
+			WinpcapBase.FreeCode( bpfProgram );
+			Marshal.FreeHGlobal( bpfProgram );
 		}
 
 		#endregion
@@ -500,7 +498,7 @@ namespace ZWinPcap
 		private static bool IsLoopback( PcapInterface device )
 		{
 			// Bit 0 of the interface flags marks a loopback adapter.
-			return ( device.Flags & 1 ) == 1;
+			return ( device.Flags & WinpcapBase.PcapInterfaceLoopback ) == WinpcapBase.PcapInterfaceLoopback;
 		}
 		#endregion
 

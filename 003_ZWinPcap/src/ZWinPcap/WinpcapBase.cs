@@ -83,7 +83,7 @@ namespace ZWinPcap
         /// <summary>
         /// Node of the device list from pcap_findalldevs; Next is zero on the last node. Name and
         /// Description are copied as ANSI strings when the node is read. Flags can be tested
-        /// against PcapInterfaceLooback.
+        /// against PcapInterfaceLoopback.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         internal struct PcapInterface
@@ -109,7 +109,7 @@ namespace ZWinPcap
         /// matches the library's PCAP_ERRBUF_SIZE.
         /// </summary>
         internal const int PcapErrorBufferSize = 256;
-        internal const uint PcapInterfaceLooback = 1;
+        internal const uint PcapInterfaceLoopback = 1;
 
         #endregion
 
