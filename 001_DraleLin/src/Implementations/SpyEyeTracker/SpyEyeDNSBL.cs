@@ -213,7 +213,7 @@ namespace DraleLin.Implementations.SpyEyeTracker
                 GenericDNSBLResult result = null;
                 if (ipLookupList.ContainsKey(ipAddress))
                 {
-                    result = new GenericDNSBLResult(this, true, new List<DraleLin.Interfaces.KeyValuePair<string, string>>(), true, false, ipAddress.ToString());
+                    result = new GenericDNSBLResult(this, true, new List<DraleLin.Interfaces.KeyValuePair<string, string>>(), true, false, ipAddress);
                 }
                 else
                 {

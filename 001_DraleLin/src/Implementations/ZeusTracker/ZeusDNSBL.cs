@@ -184,7 +184,7 @@ namespace DraleLin.Implementations.ZeusTracker
                 GenericDNSBLResult result = null;
                 if (ipLookupList.ContainsKey(ipAddress))
                 {
-                    result = new GenericDNSBLResult(this, true, new List<DraleLin.Interfaces.KeyValuePair<string, string>>(), true, false, ipAddress.ToString());
+                    result = new GenericDNSBLResult(this, true, new List<DraleLin.Interfaces.KeyValuePair<string, string>>(), true, false, ipAddress);
                 }
                 else
                 {
