@@ -154,11 +154,11 @@ namespace ZPreRequisiteChecker
 
         private void wpi_FetchProgress(object sender, IzIFenrisIzI.Installers.InstallerEventArgs.FetchProgressEventArgs e)
         {
-            double max = (double)e.MaximumProgress;
-            double progress = (double)e.CurrentProgress;
+            double max = e.MaximumProgress;
+            double progress = e.CurrentProgress;
             // For example, 512 of 2048 bytes gives 25.00. Double division does not throw, so a
             // maximum of 0 gives NaN or infinity in the text.
-            double per100 = (double)(((double)progress / (double)max) * 100);
+            double per100 = progress / max * 100;
             string perc = "DOWNLOAD WINPCAP: Percent Completed (" + string.Format("{0:0.00}", per100) + "%), [" + e.CurrentProgress + "] of [" + e.MaximumProgress + "] bytes";
             UpdateProgressBarCallBack(e.CurrentProgress, e.MinimumProgress, e.MaximumProgress);
             SetStatusLabelTextCallBack(perc);
