@@ -15,7 +15,7 @@ namespace Tests
         {
             string configuration = new DirectoryInfo(System.AppContext.BaseDirectory).Parent.Name;
             var start = new ProcessStartInfo("xvfb-run") { WorkingDirectory = Mirror.Root };
-            foreach (string arg in new[] { "-a", "mono", Path.Combine(Mirror.Root, "002_ZPreRequisiteChecker/src/JalleRen/bin", configuration, "net48/JalleRen.exe") })
+            foreach (string arg in new[] { "-a", "mono", Path.Combine(Mirror.Root, "JalleRen/bin", configuration, "net48/JalleRen.exe") })
             {
                 start.ArgumentList.Add(arg);
             }
